@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum EntityFieldType
+    {
+        NONE=0, INT=1, UINT=2, SHORT=3, USHORT=4, LONG=5, ULONG=6, FLOAT=7, DOUBLE=8, BYTE=9, CHAR=10, UCHAR=11, STRING=12, DATE=13, TIME=14, TDATE=15, LTIME=16, LDATE=17, BOOLEAN=18, MTIME=19, DTIME=20, POINTER=21,
+    }
+}

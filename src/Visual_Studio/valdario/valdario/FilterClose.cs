@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum FilterClose
+    {
+        OK, invalidFilterID
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum FilterOpen
+    {
+        OK, syntaxError, invalidFilterLen, invalidClass, invalidFilterType, notImplemented
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum FilterSet
+    {
+        OK, syntaxError, invalidFilterID, invalidFilterLen, alreadySet
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public interface IDump
+    {
+        string ToString(bool withHeader, uint offset);
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum QueryClose
+    {
+        OK, wrongQueryID, error
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum QueryOpen
+    {
+        OK, badParameters, wrongQueryID, genericError
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum QueryRows
+    {
+        OK, wrongFirstRow, wrongRowNumber, wrongQueryID, genericError
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum QueryType
+    {
+        all, @set, past=6, onTime
+    }
+}

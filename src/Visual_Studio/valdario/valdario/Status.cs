@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum Status
+    {
+        init, opening, running, closing, disposed
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum SubscribeFlow
+    {
+        last, all, lastZeroMasked, allZeroMasked
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum ThreadingMode
+    {
+        singleThread, singleThreadSafe, multipleThreads
+    }
+}

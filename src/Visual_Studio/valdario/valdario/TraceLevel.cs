@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum TraceLevel
+    {
+        undefined, full, normal, warning, error
+    }
+}

@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum TraceSource
+    {
+        valdario, ftProtocol, solrivik, flowControl, dataTransf, application
+    }
+}

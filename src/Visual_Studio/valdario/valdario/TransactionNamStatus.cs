@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum TransactionNamStatus
+    {
+        flying, committed, aborted, Haborted, notManaged
+    }
+}

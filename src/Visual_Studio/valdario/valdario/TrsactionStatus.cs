@@ -1,0 +1,7 @@
+namespace valdario
+{
+    public enum TransactionStatus
+    {
+        OK, NO, invalSessionID, invalidTID, pending, conversationClosed
+    }
+}
