@@ -9,6 +9,7 @@
  */
 #include <arpa/inet.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -21,8 +22,8 @@
 
 /* Error codes of src/Visual_Studio/valdario/valdario/ErrorCodes.cs */
 enum { E_OK = 0, E_INVALID_IP_ADDRESS = -5, E_INVALID_IP_PORT = -6, E_INVALID_USER_TYPE = -9,
-       E_INVALID_CONV_ID = -15, E_GENERIC = -16, E_INVALID_CLASS_ID = -18, E_NO_SUBSCRIBED_CLASS = -20,
-       E_INVALID_CONFIGURATION_KEY = -21, E_INVALID_ARGUMENT = -24, E_INVALID_FILTER = -29,
+       E_INVALID_USER_NAME = -10, E_INVALID_PASSWORD = -11, E_INVALID_CONV_ID = -15, E_GENERIC = -16, E_INVALID_CLASS_ID = -18, E_NO_SUBSCRIBED_CLASS = -20,
+       E_INVALID_CONFIGURATION_KEY = -21, E_INVALID_ARGUMENT = -24, E_INVALID_MASK = -26, E_INVALID_FILTER = -29,
        E_NO_SUCH_FIELD = -102 };
 
 /* EntityFieldType and EntityClassType */
@@ -130,7 +131,7 @@ typedef struct Item {
    void *proc, *buf;
    int32_t conv, a, b;
    uint32_t reqID;
-   char u[128]; /* the callback's structure */
+   uint64_t u[16]; /* the callback's structures */
 } Item;
 static Item *queueHead, *queueTail;
 
@@ -617,5 +618,787 @@ int FTSetContextAttribute(void *context, int attribute, const char *value)
 void FTDestroyContext(void *context) { free(context); }
 
 /* ---- the marketplace (in-process) ---- */
-static void dropMarket(int32_t conv) { }
-static void dropStores(void) { }
+enum { ACT_ADD, ACT_DEL, ACT_RWT, ACT_KIL };          /* EntityAction */
+enum { TS_OK, TS_NO, TS_INVALID_TID = 3 };            /* TransactionStatus */
+enum { NAM_COMMITTED = 1, NAM_ABORTED = 2 };          /* TransactionNamStatus */
+enum { QT_SET = 1, QT_PAST = 6, QT_ON_TIME = 7 };     /* QueryType */
+enum { EV_INSTANCE, EV_BROKEN, EV_IDLE };             /* FT.FTEventTypeEnum */
+enum { REASON_KEY_EXISTS = 1, REASON_KEY_MISSING = 2 };
+#define KEY_MAX 4096
+
+/* callback structures of FT.cs */
+typedef struct { char *userName; uint32_t bs, cs, cid, systemDate, systemTime, rev[3], reqID, ftID, environment; } OpenRes;
+typedef struct { uint32_t classID, keyID; int32_t ca; TransID tid; int32_t status; uint32_t marketError, namError, localError; } TransState;
+typedef struct { int32_t status, reason; uint32_t classID, keyID; int32_t action; TransID tid; TimeStamp ts; int32_t resultClassID; void *resultObject; } SendRes;
+typedef struct { int32_t result, reason; uint32_t classID, keyID; int32_t action; TimeStamp ts; uint32_t resClassID; void *resEntity; } QTSRes;
+typedef struct { uint32_t classID; int32_t subscribeStatus, resetClass; uint32_t classVersion; int32_t flow, queryType, subscriptionID; } SubRes;
+typedef struct { int32_t action; uint32_t classID; int32_t keyID; TimeStamp ts; void *obj; uint32_t len; int32_t subscriptionID, isMasked; } NotifyRes;
+typedef struct { uint32_t queryKey; int32_t result, canCompute; uint32_t rowNumber, ttl; int32_t rsf; } QCreateRes;
+typedef struct { uint32_t queryKey, rowNumber; int32_t classID; void *entity; uint32_t classVersion; TimeStamp ts; int32_t del; void *info; int32_t infoSize, eoq; } QNotify;
+
+static void deliverOpen(Item *it) { ((void (*)(int32_t, int32_t, OpenRes *))it->proc)(it->conv, it->a, (OpenRes *)it->u); }
+static void deliverBroken(Item *it) { ((void (*)(int32_t, int32_t))it->proc)(it->conv, it->a); }
+static void deliverMonitor(Item *it) { ((void (*)(int32_t, TransState *))it->proc)(it->conv, (TransState *)it->u); }
+static void deliverSend(Item *it) { ((void (*)(int32_t, uint32_t, SendRes *))it->proc)(it->conv, it->reqID, (SendRes *)it->u); }
+static void deliverStatus(Item *it) { ((void (*)(int32_t, uint32_t, TransID *, QTSRes *))it->proc)(it->conv, it->reqID, (TransID *)it->u, (QTSRes *)(it->u + 3)); }
+static void deliverSubscribe(Item *it) { ((void (*)(int32_t, uint32_t, int32_t, SubRes *))it->proc)(it->conv, it->reqID, it->a, (SubRes *)it->u); }
+static void deliverNotify(Item *it) { ((void (*)(int32_t, uint32_t, int32_t, NotifyRes *))it->proc)(it->conv, it->reqID, it->a, (NotifyRes *)it->u); }
+static void deliverResult(Item *it) { ((void (*)(int32_t, uint32_t, uint32_t, int32_t))it->proc)(it->conv, it->reqID, (uint32_t)it->a, it->b); }
+static void deliverQueryCreate(Item *it) { ((void (*)(int32_t, uint32_t, QCreateRes *))it->proc)(it->conv, it->reqID, (QCreateRes *)it->u); }
+static void deliverQueryRow(Item *it) { ((void (*)(int32_t, QNotify *))it->proc)(it->conv, (QNotify *)it->u); }
+
+typedef struct { uint8_t *data; TimeStamp ts; } Row;
+typedef struct Store { struct Store *next; Cls *cls; Row *rows; uint32_t n; } Store;
+typedef struct Logged { struct Logged *next; TransID tid; int32_t status, reason, action; uint32_t classID, keyID; TimeStamp ts; uint8_t key[KEY_MAX]; int klen; } Logged;
+typedef struct Filt { struct Filt *next; int32_t id, conv; Cls *cls; char *def; } Filt;
+typedef struct Sub { struct Sub *next; int32_t id, conv, queryType, filterID; Cls *cls; uint32_t keyID, reqID; uint8_t kv[256]; int32_t kvLen; uint8_t *mask; void *resProc, *notifyProc; } Sub;
+typedef struct Query { struct Query *next; uint32_t key; int32_t conv; Cls *cls; Row *rows; uint32_t n; void *notifyProc; } Query;
+static Store *stores;
+static Logged *logged;
+static Filt *filters;
+static Sub *subs;
+static Query *queries;
+static int32_t lastSubID, lastFilterID;
+static uint32_t lastQueryKey, stampCounter;
+static const uint32_t marketRevision[3] = { 3, 0, 0 };
+
+static TimeStamp newStamp(void)
+{
+   TimeStamp t = { { (uint32_t)time(NULL), ++stampCounter } };
+   return t;
+}
+
+static uint8_t *copyOf(const void *data, size_t len)
+{
+   uint8_t *p = malloc(len ? len : 1);
+   memcpy(p, data, len);
+   return p;
+}
+
+/* The key keyID of entity e (the whole entity for a class without KEY): its length, or -1. */
+static int keyOf(Cls *c, uint32_t keyID, const uint8_t *e, uint8_t *out)
+{
+   Key *k;
+   if (c->rec.numKeys == 0) {
+      if (c->rec.objSize > KEY_MAX) return -1;
+      memcpy(out, e, c->rec.objSize);
+      return (int)c->rec.objSize;
+   }
+   return (k = findKey(c, keyID)) ? keyBytes(c, k, k->numFields, e, out, KEY_MAX) : -1;
+}
+
+static Store *storeOf(Cls *c)
+{
+   Store *s;
+   for (s = stores; s && s->cls != c; s = s->next) ;
+   if (!s) {
+      s = calloc(1, sizeof *s);
+      s->cls = c;
+      s->next = stores;
+      stores = s;
+   }
+   return s;
+}
+
+static int32_t findRow(Store *s, uint32_t keyID, const uint8_t *key, int klen)
+{
+   uint8_t other[KEY_MAX];
+   uint32_t i;
+   for (i = 0; i < s->n; i++)
+      if (keyOf(s->cls, keyID, s->rows[i].data, other) == klen && memcmp(other, key, (size_t)klen) == 0) return (int32_t)i;
+   return -1;
+}
+
+static int64_t readInt(const uint8_t *p, uint32_t size, int isSigned)
+{
+   int8_t i8; int16_t i16; int32_t i32; int64_t i64;
+   switch (size) {
+   case 1: memcpy(&i8, p, 1); return isSigned ? i8 : (uint8_t)i8;
+   case 2: memcpy(&i16, p, 2); return isSigned ? i16 : (uint16_t)i16;
+   case 4: memcpy(&i32, p, 4); return isSigned ? (int64_t)i32 : (int64_t)(uint32_t)i32;
+   default: memcpy(&i64, p, 8); return i64;
+   }
+}
+
+/* The field a filter may name: integer, enum or STRING; NULL otherwise. */
+static SKFieldRec *filterField(Cls *c, const char *name, size_t len)
+{
+   uint32_t i;
+   for (i = 0; i < c->rec.numFields; i++) {
+      SKFieldRec *f = &c->rec.field[i];
+      Cls *d = f->derived ? findIn(&moduleSkel, f->fieldType, 0) : NULL;
+      if (strlen(f->fieldName) != len || strncmp(f->fieldName, name, len) != 0) continue;
+      if (f->pType == T_STRING || (f->numElems == 1 && (d ? d->rec.type == C_ENUM
+          : (f->pType >= 1 && f->pType <= 6) || (f->pType >= 9 && f->pType <= 11) || f->pType == 18)))
+         return f;
+   }
+   return NULL;
+}
+
+/* The field as a filter sees it: decimal, enumerator name or text. */
+static void render(SKFieldRec *f, const uint8_t *e, char *out, size_t size)
+{
+   const uint8_t *p = e + f->offset;
+   int64_t v;
+   Cls *d;
+   if (f->pType == T_STRING) {
+      snprintf(out, size, "%.*s", (int)strnlen((const char *)p, f->len), (const char *)p);
+      return;
+   }
+   d = f->derived ? findIn(&moduleSkel, f->fieldType, 0) : NULL;
+   v = readInt(p, f->len, !d && (f->pType == 1 || f->pType == 3 || f->pType == 5 || f->pType == 10));
+   if (d && v >= 0 && v < d->rec.numFields) snprintf(out, size, "%s", d->rec.field[v].fieldName);
+   else snprintf(out, size, "%lld", (long long)v);
+}
+
+/* Checks <field>=<value>[&<field>=<value>...] and, with e, whether e matches it; 0 when it does. */
+static int filterCheck(Cls *c, const char *def, const uint8_t *e)
+{
+   char text[KEY_MAX];
+   while (*def) {
+      const char *eq = strchr(def, '='), *amp;
+      size_t vlen;
+      SKFieldRec *f;
+      if (!eq || !(f = filterField(c, def, (size_t)(eq - def)))) return -1;
+      amp = strchr(eq + 1, '&');
+      vlen = amp ? (size_t)(amp - eq - 1) : strlen(eq + 1);
+      if (e) {
+         render(f, e, text, sizeof text);
+         if (strlen(text) != vlen || strncmp(text, eq + 1, vlen) != 0) return 1;
+      }
+      if (!amp) break;
+      def = amp + 1;
+      if (!*def) return -1;
+   }
+   return 0;
+}
+
+static Filt *findFilter(int32_t conv, int32_t id)
+{
+   Filt *f;
+   for (f = filters; f && (f->id != id || f->conv != conv); f = f->next) ;
+   return f;
+}
+
+static int passes(Sub *s, const uint8_t *e)
+{
+   Filt *f = s->filterID ? findFilter(s->conv, s->filterID) : NULL;
+   uint8_t key[KEY_MAX];
+   if (f && filterCheck(s->cls, f->def, e) != 0) return 0;
+   return s->queryType != QT_SET || (keyOf(s->cls, s->keyID, e, key) >= s->kvLen && memcmp(key, s->kv, (size_t)s->kvLen) == 0);
+}
+
+/* Queues a classInstance notification of e (none when NULL) for s, masked as s asks. */
+static void queueNotify(Sub *s, int32_t action, uint32_t keyID, const uint8_t *e, TimeStamp ts)
+{
+   Item *it = enqueue(s->conv, deliverNotify, s->notifyProc);
+   NotifyRes *r = (NotifyRes *)it->u;
+   uint32_t i;
+   it->reqID = s->reqID;
+   it->a = EV_INSTANCE;
+   r->action = action;
+   r->classID = (uint32_t)s->cls->rec.typeID;
+   r->keyID = (int32_t)keyID;
+   r->ts = ts;
+   r->subscriptionID = s->id;
+   r->isMasked = s->mask != NULL;
+   if (!e) return;
+   it->buf = r->obj = copyOf(e, s->cls->rec.objSize);
+   r->len = s->cls->rec.objSize;
+   for (i = 0; s->mask && i < s->cls->rec.numFields; i++)
+      if (!s->mask[i]) memset((uint8_t *)it->buf + s->cls->rec.field[i].offset, 0, s->cls->rec.field[i].len);
+}
+
+static void queueIdle(Sub *s)
+{
+   Item *it = enqueue(s->conv, deliverNotify, s->notifyProc);
+   NotifyRes *r = (NotifyRes *)it->u;
+   it->reqID = s->reqID;
+   it->a = EV_IDLE;
+   r->classID = (uint32_t)s->cls->rec.typeID;
+   r->subscriptionID = s->id;
+}
+
+static void freeQuery(Query *q)
+{
+   uint32_t i;
+   for (i = 0; i < q->n; i++) free(q->rows[i].data);
+   free(q->rows);
+   free(q);
+}
+
+/* Drops the subscriptions, filters and queries of conversation conv. */
+static void dropMarket(int32_t conv)
+{
+   Sub **s = &subs, *sd;
+   Filt **f = &filters, *fd;
+   Query **q = &queries, *qd;
+   while (*s) if ((*s)->conv == conv) { sd = *s; *s = sd->next; free(sd->mask); free(sd); } else s = &(*s)->next;
+   while (*f) if ((*f)->conv == conv) { fd = *f; *f = fd->next; free(fd->def); free(fd); } else f = &(*f)->next;
+   while (*q) if ((*q)->conv == conv) { qd = *q; *q = qd->next; freeQuery(qd); } else q = &(*q)->next;
+}
+
+static void dropStores(void)
+{
+   Store *s;
+   Logged *l;
+   uint32_t i;
+   while ((s = stores)) {
+      stores = s->next;
+      for (i = 0; i < s->n; i++) free(s->rows[i].data);
+      free(s->rows);
+      free(s);
+   }
+   while ((l = logged)) {
+      logged = l->next;
+      free(l);
+   }
+}
+
+/* ---- conversations ---- */
+int FTOpenConversationExt(const char *ipAddress, uint16_t ipPort, int32_t userType, uint32_t clientID,
+   const char *userName, const char *password, const uint32_t *applRevision, uint32_t applSignature,
+   void *openResProc, void *brokenProc, uint32_t reqID, const char *service, void *context)
+{
+   unsigned char addr[16];
+   Conv *c;
+   Item *it;
+   OpenRes *r;
+   time_t now = time(NULL);
+   struct tm tm;
+   int32_t id;
+   if (!ipAddress || (inet_pton(AF_INET, ipAddress, addr) != 1 && inet_pton(AF_INET6, ipAddress, addr) != 1))
+      return E_INVALID_IP_ADDRESS;
+   if (ipPort == 0) return E_INVALID_IP_PORT;
+   if (userType < 1 || userType > 6) return E_INVALID_USER_TYPE;
+   c = calloc(1, sizeof *c);
+   if (pipe(c->pipe) != 0) {
+      free(c);
+      return E_GENERIC;
+   }
+   fcntl(c->pipe[0], F_SETFL, O_NONBLOCK);
+   fcntl(c->pipe[1], F_SETFL, O_NONBLOCK);
+   pthread_mutex_lock(&mx);
+   id = c->id = ++lastConvID;
+   c->clientID = clientID;
+   c->brokenProc = brokenProc;
+   if (context) c->ctx = *(Ctx *)context;
+   c->next = convs;
+   convs = c;
+   it = enqueue(id, deliverOpen, openResProc);
+   it->a = !userName || !*userName ? E_INVALID_USER_NAME : !password || !*password ? E_INVALID_PASSWORD : E_OK;
+   c->refused = it->a != E_OK;
+   r = (OpenRes *)it->u;
+   if (!c->refused) {
+      localtime_r(&now, &tm);
+      it->buf = r->userName = strdup(userName);
+      r->bs = 1;
+      r->cs = r->ftID = (uint32_t)id;
+      r->cid = clientID;
+      r->systemDate = (uint32_t)((tm.tm_year + 1900) * 10000 + (tm.tm_mon + 1) * 100 + tm.tm_mday);
+      r->systemTime = (uint32_t)(tm.tm_hour * 10000 + tm.tm_min * 100 + tm.tm_sec);
+      memcpy(r->rev, marketRevision, sizeof r->rev);
+      r->reqID = reqID;
+   }
+   pthread_mutex_unlock(&mx);
+   return id;
+}
+
+int FTCloseConversation(int32_t conversationID)
+{
+   Conv *c;
+   Item *it;
+   pthread_mutex_lock(&mx);
+   if (!(c = findConv(conversationID)) || c->refused) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   dropMarket(conversationID);
+   it = enqueue(conversationID, deliverBroken, c->brokenProc);
+   it->a = 1; /* closed */
+   dropConv(c);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTStartTransactionMonitoring(int32_t conversationID, void *monitorProc)
+{
+   Conv *c;
+   pthread_mutex_lock(&mx);
+   if ((c = findConv(conversationID))) {
+      c->monitoring = 1;
+      c->monitorProc = monitorProc;
+   }
+   pthread_mutex_unlock(&mx);
+   return c ? E_OK : E_INVALID_CONV_ID;
+}
+
+/* ---- transactions ---- */
+int FTMakeTransactionIDExt(int32_t conversationID, uint32_t classID, TransID *tid)
+{
+   Conv *c;
+   pthread_mutex_lock(&mx);
+   if ((c = findConv(conversationID))) {
+      tid->bs = 1;
+      tid->cs = (uint32_t)conversationID;
+      tid->cid = c->clientID;
+      tid->ts = newStamp();
+   }
+   pthread_mutex_unlock(&mx);
+   return c ? E_OK : E_INVALID_CONV_ID;
+}
+
+int FTDTIsClassID_xSOLRIVIK(int64_t classID)
+{
+   int r;
+   pthread_mutex_lock(&mx);
+   r = classID > 0 && classID <= INT32_MAX && findIn(&gidpSkel, NULL, (int32_t)classID) != NULL;
+   pthread_mutex_unlock(&mx);
+   return r;
+}
+
+/* Applies a checked transaction to the class store, logs it and queues its callbacks. */
+static void apply(int32_t conv, TransID *tid, int32_t action, Cls *cls, uint32_t keyID, const uint8_t *e,
+                  const uint8_t *key, int klen, void *proc, int32_t resRequired, Mask *mask, uint32_t reqID)
+{
+   Store *s = storeOf(cls);
+   int32_t row = findRow(s, keyID, key, klen);
+   uint8_t *removed = NULL;
+   const uint8_t *after;
+   TimeStamp ts = newStamp();
+   int32_t reason = action == ACT_ADD ? (row >= 0 ? REASON_KEY_EXISTS : 0) : (row < 0 ? REASON_KEY_MISSING : 0);
+   Logged *l = calloc(1, sizeof *l);
+   Item *it;
+   SendRes *r;
+   Sub *sub;
+   Conv *c;
+   uint32_t i;
+   if (!reason && action == ACT_ADD) {
+      s->rows = realloc(s->rows, (s->n + 1) * sizeof *s->rows);
+      row = (int32_t)s->n++;
+      s->rows[row].data = copyOf(e, cls->rec.objSize);
+   }
+   else if (!reason && action == ACT_RWT) {
+      for (i = 0; i < cls->rec.numFields; i++)
+         if (!mask || mask->on[i])
+            memcpy(s->rows[row].data + cls->rec.field[i].offset, e + cls->rec.field[i].offset, cls->rec.field[i].len);
+   }
+   else if (!reason) {
+      removed = s->rows[row].data;
+      s->rows[row] = s->rows[--s->n];
+      row = -1;
+   }
+   if (row >= 0 && !reason) s->rows[row].ts = ts;
+   after = removed ? removed : row >= 0 ? s->rows[row].data : NULL;
+
+   l->tid = *tid;
+   l->status = reason ? TS_NO : TS_OK;
+   l->reason = reason;
+   l->action = action;
+   l->classID = (uint32_t)cls->rec.typeID;
+   l->keyID = keyID;
+   l->ts = ts;
+   memcpy(l->key, key, (size_t)klen);
+   l->klen = klen;
+   l->next = logged;
+   logged = l;
+
+   it = enqueue(conv, deliverSend, proc);
+   it->reqID = reqID;
+   r = (SendRes *)it->u;
+   r->status = l->status;
+   r->reason = reason;
+   r->classID = l->classID;
+   r->keyID = keyID;
+   r->action = action;
+   r->tid = *tid;
+   r->ts = ts;
+   if (resRequired && after) {
+      r->resultClassID = cls->rec.typeID;
+      it->buf = r->resultObject = copyOf(after, cls->rec.objSize);
+   }
+   for (sub = subs; sub && !reason; sub = sub->next)
+      if (sub->cls == cls && sub->queryType != QT_PAST && passes(sub, after)) queueNotify(sub, action, keyID, after, ts);
+   for (c = convs; c; c = c->next)
+      if (c->monitoring && c->id != conv) {
+         TransState *m;
+         it = enqueue(c->id, deliverMonitor, c->monitorProc);
+         m = (TransState *)it->u;
+         m->classID = l->classID;
+         m->keyID = keyID;
+         m->ca = action;
+         m->tid = *tid;
+         m->status = reason ? NAM_ABORTED : NAM_COMMITTED;
+         m->marketError = (uint32_t)reason;
+      }
+   free(removed);
+}
+
+int FTSendTransactionExt(int32_t conversationID, TransID *tid, int32_t action, uint32_t classID, uint32_t keyID,
+   const uint8_t *marketObject, void *resProc, int32_t resClassRequired, void *marketObjectMask, uint32_t reqID)
+{
+   uint8_t key[KEY_MAX];
+   Mask *mask = marketObjectMask;
+   Cls *cls;
+   int r = E_OK, klen = -1;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID))
+      r = E_INVALID_CONV_ID;
+   else if (!(cls = findClass(classID)))
+      r = E_INVALID_CLASS_ID;
+   else if (mask && mask->cls != cls)
+      r = E_INVALID_MASK;
+   else if (!tid || !marketObject || action < ACT_ADD || action > ACT_KIL || (klen = keyOf(cls, keyID, marketObject, key)) < 0)
+      r = E_INVALID_ARGUMENT;
+   else
+      apply(conversationID, tid, action, cls, keyID, marketObject, key, klen, resProc, resClassRequired, mask, reqID);
+   pthread_mutex_unlock(&mx);
+   return r;
+}
+
+int FTQueryTransactionStatus(int32_t conversationID, uint32_t reqID, TransID *tid, void *resProc, int32_t resClassRequired)
+{
+   Logged *l;
+   Item *it;
+   QTSRes *r;
+   Cls *cls;
+   Store *s;
+   int32_t row;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID) || !tid) {
+      pthread_mutex_unlock(&mx);
+      return !tid ? E_INVALID_ARGUMENT : E_INVALID_CONV_ID;
+   }
+   for (l = logged; l && memcmp(&l->tid, tid, sizeof *tid) != 0; l = l->next) ;
+   it = enqueue(conversationID, deliverStatus, resProc);
+   it->reqID = reqID;
+   memcpy(it->u, tid, sizeof *tid);
+   r = (QTSRes *)(it->u + 3);
+   r->result = l ? l->status : TS_INVALID_TID;
+   if (l) {
+      r->reason = l->reason;
+      r->classID = l->classID;
+      r->keyID = l->keyID;
+      r->action = l->action;
+      r->ts = l->ts;
+      cls = findClass(l->classID);
+      s = storeOf(cls);
+      if (resClassRequired && (row = findRow(s, l->keyID, l->key, l->klen)) >= 0) {
+         r->resClassID = l->classID;
+         it->buf = r->resEntity = copyOf(s->rows[row].data, cls->rec.objSize);
+      }
+   }
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+/* ---- subscriptions ---- */
+int FTStartSubscribeClassExt(int32_t conversationID, int32_t comunicationMode, int32_t subscribeFlow, uint32_t classID,
+   uint32_t classVersion, TimeStamp *classTimeStamp, int32_t queryType, uint32_t keyID, KeyValue *keyValue1,
+   KeyValue *keyValue2, void *subscribeResProc, void *notifyResProc, uint32_t reqID, uint32_t filterID, void *subscrMask)
+{
+   Mask *mask = subscrMask;
+   Filt *f = NULL;
+   Cls *cls = NULL;
+   Sub *s;
+   Item *it;
+   SubRes *r;
+   Store *store;
+   uint32_t i;
+   int res = E_OK;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID))
+      res = E_INVALID_CONV_ID;
+   else if (!(cls = findClass(classID)))
+      res = E_INVALID_CLASS_ID;
+   else if (filterID && (!(f = findFilter(conversationID, (int32_t)filterID)) || f->cls != cls))
+      res = E_INVALID_FILTER;
+   else if (mask && mask->cls != cls)
+      res = E_INVALID_MASK;
+   else if (queryType == QT_SET && (!keyValue1 || keyValue1->len < 0 || keyValue1->len > 256 || (cls->rec.numKeys && !findKey(cls, keyID))))
+      res = E_INVALID_ARGUMENT;
+   if (res != E_OK) {
+      pthread_mutex_unlock(&mx);
+      return res;
+   }
+   s = calloc(1, sizeof *s);
+   s->id = ++lastSubID;
+   s->conv = conversationID;
+   s->queryType = queryType;
+   s->filterID = (int32_t)filterID;
+   s->cls = cls;
+   s->keyID = keyID;
+   s->reqID = reqID;
+   if (queryType == QT_SET) {
+      s->kvLen = keyValue1->len;
+      memcpy(s->kv, keyValue1->buffer, (size_t)s->kvLen);
+   }
+   if (mask) s->mask = copyOf(mask->on, cls->rec.numFields + 1);
+   s->resProc = subscribeResProc;
+   s->notifyProc = notifyResProc;
+   s->next = subs;
+   subs = s;
+
+   it = enqueue(conversationID, deliverSubscribe, subscribeResProc);
+   it->reqID = reqID;
+   r = (SubRes *)it->u;
+   r->classID = classID;
+   r->classVersion = 1;
+   r->flow = subscribeFlow;
+   r->queryType = queryType;
+   r->subscriptionID = s->id;
+   store = storeOf(cls);
+   for (i = 0; queryType != QT_ON_TIME && i < store->n; i++)
+      if (passes(s, store->rows[i].data)) queueNotify(s, ACT_ADD, keyID, store->rows[i].data, store->rows[i].ts);
+   queueIdle(s);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+static Sub *findSub(int32_t conv, int32_t id)
+{
+   Sub *s;
+   for (s = subs; s && (s->id != id || s->conv != conv); s = s->next) ;
+   return s;
+}
+
+int FTStopSubscribeClass(int32_t conversationID, uint32_t classID, int32_t subscriptionID)
+{
+   Sub *s, **p;
+   Item *it;
+   SubRes *r;
+   pthread_mutex_lock(&mx);
+   if (!(s = findSub(conversationID, subscriptionID))) {
+      pthread_mutex_unlock(&mx);
+      return E_NO_SUBSCRIBED_CLASS;
+   }
+   it = enqueue(conversationID, deliverSubscribe, s->resProc);
+   it->reqID = s->reqID;
+   r = (SubRes *)it->u;
+   r->classID = (uint32_t)s->cls->rec.typeID;
+   r->subscribeStatus = 1; /* stop */
+   r->queryType = s->queryType;
+   r->subscriptionID = s->id;
+   for (p = &subs; *p != s; p = &(*p)->next) ;
+   *p = s->next;
+   free(s->mask);
+   free(s);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTRefreshEntity(int32_t conversationID, uint32_t classID, int32_t subscriptionID, const uint8_t *entity, uint32_t keyID)
+{
+   uint8_t key[KEY_MAX];
+   TimeStamp none = { { 0, 0 } };
+   Store *store;
+   Sub *s;
+   int32_t row;
+   int klen, r = E_OK;
+   pthread_mutex_lock(&mx);
+   if (!(s = findSub(conversationID, subscriptionID)))
+      r = E_NO_SUBSCRIBED_CLASS;
+   else if (!entity || (klen = keyOf(s->cls, keyID, entity, key)) < 0)
+      r = E_INVALID_ARGUMENT;
+   else {
+      store = storeOf(s->cls);
+      row = findRow(store, keyID, key, klen);
+      queueNotify(s, ACT_ADD, keyID, row >= 0 ? store->rows[row].data : NULL, row >= 0 ? store->rows[row].ts : none);
+   }
+   pthread_mutex_unlock(&mx);
+   return r;
+}
+
+/* ---- filters ---- */
+static Item *queueResult(int32_t conv, void *proc, uint32_t reqID, int32_t id, int32_t result)
+{
+   Item *it = enqueue(conv, deliverResult, proc);
+   it->reqID = reqID;
+   it->a = id;
+   it->b = result;
+   return it;
+}
+
+int FTFilterCreate(int32_t conversationID, uint32_t reqID, uint32_t classID, uint32_t filterType,
+   uint32_t filterDefinitionLen, const char *filterDefinition, void *filterCreateProc)
+{
+   char *def;
+   Cls *cls;
+   Filt *f;
+   int32_t res;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   def = strndup(filterDefinition ? filterDefinition : "", filterDefinition ? filterDefinitionLen : 0);
+   cls = findClass(classID);
+   res = !cls ? 3 /* invalidClass */ : filterType != 0 ? 4 /* invalidFilterType */ : filterCheck(cls, def, NULL) ? 1 /* syntaxError */ : 0;
+   if (res == 0) {
+      f = calloc(1, sizeof *f);
+      f->id = ++lastFilterID;
+      f->conv = conversationID;
+      f->cls = cls;
+      f->def = def;
+      f->next = filters;
+      filters = f;
+      queueResult(conversationID, filterCreateProc, reqID, f->id, res);
+   }
+   else {
+      free(def);
+      queueResult(conversationID, filterCreateProc, reqID, 0, res);
+   }
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTFilterSet(int32_t conversationID, uint32_t filterID, uint32_t reqID, uint32_t filterLen, const char *filterVal, void *filterSetProc)
+{
+   Filt *f;
+   char *def;
+   int32_t res;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   def = strndup(filterVal ? filterVal : "", filterVal ? filterLen : 0);
+   f = findFilter(conversationID, (int32_t)filterID);
+   res = !f ? 2 /* invalidFilterID */ : filterCheck(f->cls, def, NULL) ? 1 /* syntaxError */ : 0;
+   if (res == 0) {
+      free(f->def);
+      f->def = def;
+   }
+   else free(def);
+   queueResult(conversationID, filterSetProc, reqID, (int32_t)filterID, res);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTFilterDestroy(int32_t conversationID, uint32_t filterID, uint32_t reqID, void *filterDestroyProc)
+{
+   Filt *f, **p;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   if ((f = findFilter(conversationID, (int32_t)filterID))) {
+      for (p = &filters; *p != f; p = &(*p)->next) ;
+      *p = f->next;
+      free(f->def);
+      free(f);
+   }
+   queueResult(conversationID, filterDestroyProc, reqID, (int32_t)filterID, f ? 0 : 1 /* invalidFilterID */);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+/* ---- queries ---- */
+/* Whether e equals range in every field where range is not zero. */
+static int inRange(Cls *c, const uint8_t *range, const uint8_t *e)
+{
+   uint32_t i, j;
+   for (i = 0; range && i < c->rec.numFields; i++) {
+      SKFieldRec *f = &c->rec.field[i];
+      for (j = 0; j < f->len && range[f->offset + j] == 0; j++) ;
+      if (j < f->len && memcmp(range + f->offset, e + f->offset, f->len) != 0) return 0;
+   }
+   return 1;
+}
+
+static Query *findQuery(int32_t conv, uint32_t key)
+{
+   Query *q;
+   for (q = queries; q && (q->key != key || q->conv != conv); q = q->next) ;
+   return q;
+}
+
+int FTQueryCreate(int32_t conversationID, uint32_t queryID, uint32_t reqID, uint32_t classID, const uint8_t *entity,
+   void *queryCreateProc, void *queryNotifyProc)
+{
+   Cls *cls;
+   Store *s;
+   Query *q;
+   Item *it;
+   QCreateRes *r;
+   uint32_t i;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   it = enqueue(conversationID, deliverQueryCreate, queryCreateProc);
+   it->reqID = reqID;
+   r = (QCreateRes *)it->u;
+   if (!(cls = findClass(queryID)) || (entity && classID != queryID))
+      r->result = 1; /* badParameters */
+   else {
+      q = calloc(1, sizeof *q);
+      q->key = ++lastQueryKey;
+      q->conv = conversationID;
+      q->cls = cls;
+      q->notifyProc = queryNotifyProc;
+      s = storeOf(cls);
+      q->rows = calloc(s->n + 1, sizeof *q->rows);
+      for (i = 0; i < s->n; i++)
+         if (inRange(cls, entity, s->rows[i].data)) {
+            q->rows[q->n].data = copyOf(s->rows[i].data, cls->rec.objSize);
+            q->rows[q->n++].ts = s->rows[i].ts;
+         }
+      q->next = queries;
+      queries = q;
+      r->queryKey = q->key;
+      r->canCompute = 1;
+      r->rowNumber = q->n;
+   }
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTQueryRows(int32_t conversationID, uint32_t queryKey, uint32_t reqID, uint32_t firstRow, uint32_t rowNumber, void *queryRowsProc)
+{
+   Query *q;
+   int32_t res;
+   uint32_t i, last;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   q = findQuery(conversationID, queryKey);
+   res = !q ? 3 /* wrongQueryID */ : firstRow == 0 || firstRow > q->n ? 1 /* wrongFirstRow */ : rowNumber == 0 ? 2 /* wrongRowNumber */ : 0;
+   queueResult(conversationID, queryRowsProc, reqID, (int32_t)queryKey, res);
+   last = res ? 0 : (rowNumber > q->n - firstRow + 1 ? q->n : firstRow + rowNumber - 1);
+   for (i = firstRow; res == 0 && i <= last; i++) {
+      Item *it = enqueue(conversationID, deliverQueryRow, q->notifyProc);
+      QNotify *n = (QNotify *)it->u;
+      n->queryKey = q->key;
+      n->rowNumber = i;
+      n->classID = q->cls->rec.typeID;
+      it->buf = n->entity = copyOf(q->rows[i - 1].data, q->cls->rec.objSize);
+      n->classVersion = 1;
+      n->ts = q->rows[i - 1].ts;
+      n->eoq = i == last;
+   }
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}
+
+int FTQueryDestroy(int32_t conversationID, uint32_t queryKey, uint32_t reqID, void *queryDestroyProc)
+{
+   Query *q, **p;
+   pthread_mutex_lock(&mx);
+   if (!findConv(conversationID)) {
+      pthread_mutex_unlock(&mx);
+      return E_INVALID_CONV_ID;
+   }
+   if ((q = findQuery(conversationID, queryKey))) {
+      for (p = &queries; *p != q; p = &(*p)->next) ;
+      *p = q->next;
+      freeQuery(q);
+   }
+   queueResult(conversationID, queryDestroyProc, reqID, (int32_t)queryKey, q ? 0 : 1 /* wrongQueryID */);
+   pthread_mutex_unlock(&mx);
+   return E_OK;
+}

@@ -367,9 +367,9 @@ namespace valdario
 		
 		// Description
 		// Return non-blocking, microseconds specify timeout
-		public void Select(IList iDescriptors, IList oDescriptors, IList eDescriptors, uint microSeconds)
+		public int Select(IList iDescriptors, IList oDescriptors, IList eDescriptors, uint microSeconds)
       {
-			Select(iDescriptors, oDescriptors, eDescriptors, microSeconds, false);
+			return Select(iDescriptors, oDescriptors, eDescriptors, microSeconds, false);
 		}
 
 		// Possible exception deliberately not handled:
