@@ -32,6 +32,8 @@ namespace valdario.Tests
             LibFixture.throws(Error.noSuchField, () => m.addSegment("Price"));
             m.Dispose();
             LibFixture.throws(Error.noSuchEntityClass, () => new Mask(4242));
+            GC.Collect();
+            GC.WaitForPendingFinalizers(); // the mask that never was must not crash its finalizer
         }
     }
 }

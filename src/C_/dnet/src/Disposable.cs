@@ -49,7 +49,8 @@ namespace valdario
         /// <summary>Destructor</summary>
         ~Disposable()
         {
-            destroyInternal(true, true);
+            if (SyncStatus != null) // null when a derived constructor threw before this one ran
+                destroyInternal(true, true);
         }
 
         /// <summary>Current status of the object.</summary>
