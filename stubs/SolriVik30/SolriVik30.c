@@ -156,14 +156,23 @@ static Item *enqueue(int32_t conv, void (*deliver)(Item *), void *proc)
    return it;
 }
 
+/* Pipes of dropped conversations: closed by the next FTRun, since closing wakes a select on them. */
+static int *doomed, nDoomed;
+
 static void dropConv(Conv *c)
 {
    Conv **p;
    for (p = &convs; *p != c; p = &(*p)->next) ;
    *p = c->next;
-   close(c->pipe[0]);
-   close(c->pipe[1]);
+   doomed = realloc(doomed, (size_t)(nDoomed + 2) * sizeof *doomed);
+   doomed[nDoomed++] = c->pipe[0];
+   doomed[nDoomed++] = c->pipe[1];
    free(c);
+}
+
+static void closeDoomed(void)
+{
+   while (nDoomed > 0) close(doomed[--nDoomed]);
 }
 
 static void dropMarket(int32_t conv);
@@ -188,6 +197,7 @@ int FTShutdown(void)
       free(it);
    }
    queueTail = NULL;
+   closeDoomed();
    dropStores();
    pthread_mutex_unlock(&mx);
    return E_OK;
@@ -215,6 +225,7 @@ int FTRun(void)
       next = c->next;
       if (c->refused) dropConv(c);
    }
+   closeDoomed();
    pthread_mutex_unlock(&mx);
    return E_OK;
 }
@@ -907,16 +918,16 @@ int FTOpenConversationExt(const char *ipAddress, uint16_t ipPort, int32_t userTy
 int FTCloseConversation(int32_t conversationID)
 {
    Conv *c;
-   Item *it;
+   void *brokenProc;
    pthread_mutex_lock(&mx);
    if (!(c = findConv(conversationID)) || c->refused) {
       pthread_mutex_unlock(&mx);
       return E_INVALID_CONV_ID;
    }
    dropMarket(conversationID);
-   it = enqueue(conversationID, deliverBroken, c->brokenProc);
-   it->a = 1; /* closed */
-   dropConv(c);
+   brokenProc = c->brokenProc;
+   dropConv(c); /* first: a closed conversation has no pipe to wake, the caller's FTRun tells it */
+   enqueue(conversationID, deliverBroken, brokenProc)->a = 1; /* closed */
    pthread_mutex_unlock(&mx);
    return E_OK;
 }
