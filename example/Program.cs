@@ -8,10 +8,8 @@ namespace example
 {
     public static class Program
     {
-        static readonly SemaphoreSlim signal = new SemaphoreSlim(0);
-
-        /// <summary>Waits for count events that release the signal.</summary>
-        static void wait(int count, string what)
+        /// <summary>Waits for count events that release signal.</summary>
+        static void wait(SemaphoreSlim signal, int count, string what)
         {
             for (int i = 0; i < count; i++)
                 if (!signal.Wait(TimeSpan.FromSeconds(10)))
@@ -36,22 +34,26 @@ namespace example
                 return 1;
             }
 
-            Lib.lib.setTraceMode(true, TraceLevel.normal, TraceOptions.valdario | TraceOptions.application, true, 0, 0);
             Lib.lib.open(ThreadingMode.multipleThreads);
+            // after open: open would take tracing that is already on as a wish for the in/out tracing too,
+            // whose lock on Lib, taken inside an object's lock, can deadlock with the callbacks' thread
+            Lib.lib.setTraceMode(true, TraceLevel.normal, TraceOptions.valdario | TraceOptions.application, true, 0, 0);
             Lib.lib.loadEntityClasses(AppContext.BaseDirectory, "sample.dict");
             // the internal thread would stop if it found no connection before ours is opened
             Lib.lib.stopIfNoConnections = false;
             Lib.lib.start();
             Console.WriteLine(Lib.lib.version);
 
+            SemaphoreSlim opened = new SemaphoreSlim(0), idle = new SemaphoreSlim(0), sent = new SemaphoreSlim(0),
+                notified = new SemaphoreSlim(0), rowsDone = new SemaphoreSlim(0), closed = new SemaphoreSlim(0);
             Connection connection = new Connection();
             connection.openEvent += (o, e) =>
             {
                 Console.WriteLine("connection open: " + e.result + ", user " + e.userName + ", client " + e.clientID + ", market revision " + e.marketRevision);
-                signal.Release();
+                opened.Release();
             };
             connection.open("127.0.0.1", 4000, 1, "example", "example", UserType.trader, null);
-            wait(1, "openEvent");
+            wait(opened, 1, "openEvent");
             if (connection.status != Status.running) return 1;
 
             Subscription subscription = new Subscription(connection);
@@ -59,12 +61,12 @@ namespace example
             subscription.notifyEvent += (o, e) =>
             {
                 Console.WriteLine("notified " + e.entityAction + ":" + Environment.NewLine + e.entity.ToString(true, 0));
-                signal.Release();
+                notified.Release();
             };
-            subscription.idleEvent += (o, e) => { Console.WriteLine("subscription idle"); signal.Release(); };
-            subscription.closeEvent += (o, e) => { Console.WriteLine("subscription closed: " + e.result); signal.Release(); };
+            subscription.idleEvent += (o, e) => { Console.WriteLine("subscription idle"); idle.Release(); };
+            subscription.closeEvent += (o, e) => { Console.WriteLine("subscription closed: " + e.result); closed.Release(); };
             subscription.open("Instrument");
-            wait(1, "idleEvent");
+            wait(idle, 1, "idleEvent");
 
             int added = 0;
             foreach ((string name, double price) in instruments)
@@ -77,33 +79,33 @@ namespace example
                 {
                     Console.WriteLine("sent " + name + ": " + e.transactionStatus);
                     if (e.transactionStatus == TransactionStatus.OK) added++;
-                    signal.Release();
+                    sent.Release();
                 };
                 transaction.send(entity, 1, EntityAction.add, true, null);
-                wait(1, "sendEvent");
+                wait(sent, 1, "sendEvent");
             }
-            wait(added, "notifyEvent");
+            wait(notified, added, "notifyEvent");
 
             Query query = new Query(connection);
             uint rows = 0;
-            query.openEvent += (o, e) => { Console.WriteLine("query open: " + e.result + ", " + e.rowNumber + " rows"); rows = e.rowNumber; signal.Release(); };
+            query.openEvent += (o, e) => { Console.WriteLine("query open: " + e.result + ", " + e.rowNumber + " rows"); rows = e.rowNumber; opened.Release(); };
             query.notifyEvent += (o, e) =>
             {
                 Console.WriteLine("row " + e.rowNumber + ":" + Environment.NewLine + e.entity.ToString(true, 0));
-                if (e.eoq) signal.Release();
+                if (e.eoq) rowsDone.Release();
             };
-            query.closeEvent += (o, e) => { Console.WriteLine("query closed: " + e.result); signal.Release(); };
+            query.closeEvent += (o, e) => { Console.WriteLine("query closed: " + e.result); closed.Release(); };
             query.open(EntityClass.getEntityClass("Instrument").classId);
-            wait(1, "query openEvent");
+            wait(opened, 1, "query openEvent");
             if (rows > 0 && query.queryRowsAllowed)
             {
                 query.queryRows(1, rows);
-                wait(1, "query rows");
+                wait(rowsDone, 1, "query rows");
             }
 
             query.Close();
             subscription.Close();
-            wait(2, "closeEvent");
+            wait(closed, 2, "closeEvent");
             connection.closeEvent += (o, e) => Console.WriteLine("connection closed");
             connection.Close();
             Lib.lib.Dispose();
