@@ -54,7 +54,11 @@ namespace example
             };
             connection.open("127.0.0.1", 4000, 1, "example", "example", UserType.trader, null);
             wait(opened, 1, "openEvent");
-            if (connection.status != Status.running) return 1;
+            if (connection.status != Status.running)
+            {
+                Lib.lib.Dispose();
+                return 1;
+            }
 
             Subscription subscription = new Subscription(connection);
             subscription.openEvent += (o, e) => Console.WriteLine("subscription open: " + e.result);
