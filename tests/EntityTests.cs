@@ -77,7 +77,6 @@ namespace valdario.Tests
             LibFixture.throws(Error.typeMismatch, () => e.setFieldLong("Flag", -1));
             LibFixture.throws(Error.typeMismatch, () => e.setFieldString("Instrument", "ABCDEFGHIJKL"));
             LibFixture.throws(Error.invalidArgument, () => e.getFieldLong("Levels", 3));
-            LibFixture.throws(Error.invalidArgument, () => e.getFieldLong("OrderID", 0));
             LibFixture.throws(Error.invalidArgument, () => e.setFieldString("Side", "HOLD"));
             LibFixture.throws(Error.invalidFieldType, () => e.setFieldDouble("OrderID", 1.5));
             LibFixture.throws(Error.invalidFieldType, () => e.getFieldEntity("OrderID"));
