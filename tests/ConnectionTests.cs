@@ -55,7 +55,7 @@ namespace valdario.Tests
         }
 
         [Fact]
-        public void selectCountsPendingCallbacksAndKeepsItsOwnDescriptors()
+        public void selectGivesBackTheCallersReadyDescriptorsOnly()
         {
             using AnonymousPipeServerStream mine = new AnonymousPipeServerStream(PipeDirection.Out);
             using AnonymousPipeClientStream reader = new AnonymousPipeClientStream(PipeDirection.In, mine.ClientSafePipeHandle);
@@ -64,11 +64,14 @@ namespace valdario.Tests
             c.open("127.0.0.1", 4000, 1, "alice", "secret", UserType.trader, null);
             mine.WriteByte(1);
             ArrayList input = new ArrayList { myFd };
-            Assert.Equal(2, Lib.lib.Select(input, null, null, 0));
+            Lib.lib.Select(input, null, null, 0);
             Assert.Equal(new ArrayList { myFd }, input);
-            LibFixture.pump(() => c.status == Status.running);
-            input = new ArrayList();
-            Assert.Equal(0, Lib.lib.Select(input, null, null, 0));
+            Assert.Equal(Status.opening, c.status);
+            Lib.lib.step();
+            Assert.Equal(Status.running, c.status);
+            reader.ReadByte();
+            input = new ArrayList { myFd };
+            Lib.lib.Select(input, null, null, 0);
             Assert.Empty(input);
             c.Dispose();
         }

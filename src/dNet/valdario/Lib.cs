@@ -367,9 +367,9 @@ namespace valdario
 		
 		// Description
 		// Return non-blocking, microseconds specify timeout
-		public int Select(IList iDescriptors, IList oDescriptors, IList eDescriptors, uint microSeconds)
+		public void Select(IList iDescriptors, IList oDescriptors, IList eDescriptors, uint microSeconds)
       {
-			return Select(iDescriptors, oDescriptors, eDescriptors, microSeconds, false);
+			Select(iDescriptors, oDescriptors, eDescriptors, microSeconds, false);
 		}
 
 		// Possible exception deliberately not handled:
