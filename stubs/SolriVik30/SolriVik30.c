@@ -142,6 +142,15 @@ static Conv *findConv(int32_t id)
    return c;
 }
 
+/* Locks mx if conversation id exists; else leaves it unlocked and returns 0. */
+static int lockConv(int32_t id)
+{
+   pthread_mutex_lock(&mx);
+   if (findConv(id)) return 1;
+   pthread_mutex_unlock(&mx);
+   return 0;
+}
+
 /* Queues a callback for conversation conv and wakes its pipe. */
 static Item *enqueue(int32_t conv, void (*deliver)(Item *), void *proc)
 {
@@ -1237,11 +1246,8 @@ int FTFilterCreate(int32_t conversationID, uint32_t reqID, uint32_t classID, uin
    Cls *cls;
    Filt *f;
    int32_t res;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    def = strndup(filterDefinition ? filterDefinition : "", filterDefinition ? filterDefinitionLen : 0);
    cls = findClass(classID);
    res = !cls ? 3 /* invalidClass */ : filterType != 0 ? 4 /* invalidFilterType */ : filterCheck(cls, def, NULL) ? 1 /* syntaxError */ : 0;
@@ -1268,11 +1274,8 @@ int FTFilterSet(int32_t conversationID, uint32_t filterID, uint32_t reqID, uint3
    Filt *f;
    char *def;
    int32_t res;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    def = strndup(filterVal ? filterVal : "", filterVal ? filterLen : 0);
    f = findFilter(conversationID, (int32_t)filterID);
    res = !f ? 2 /* invalidFilterID */ : filterCheck(f->cls, def, NULL) ? 1 /* syntaxError */ : 0;
@@ -1289,11 +1292,8 @@ int FTFilterSet(int32_t conversationID, uint32_t filterID, uint32_t reqID, uint3
 int FTFilterDestroy(int32_t conversationID, uint32_t filterID, uint32_t reqID, void *filterDestroyProc)
 {
    Filt *f, **p;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    if ((f = findFilter(conversationID, (int32_t)filterID))) {
       for (p = &filters; *p != f; p = &(*p)->next) ;
       *p = f->next;
@@ -1334,11 +1334,8 @@ int FTQueryCreate(int32_t conversationID, uint32_t queryID, uint32_t reqID, uint
    Item *it;
    QCreateRes *r;
    uint32_t i;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    it = enqueue(conversationID, deliverQueryCreate, queryCreateProc);
    it->reqID = reqID;
    r = (QCreateRes *)it->u;
@@ -1372,11 +1369,8 @@ int FTQueryRows(int32_t conversationID, uint32_t queryKey, uint32_t reqID, uint3
    Query *q;
    int32_t res;
    uint32_t i, last;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    q = findQuery(conversationID, queryKey);
    res = !q ? 3 /* wrongQueryID */ : firstRow == 0 || firstRow > q->n ? 1 /* wrongFirstRow */ : rowNumber == 0 ? 2 /* wrongRowNumber */ : 0;
    queueResult(conversationID, queryRowsProc, reqID, (int32_t)queryKey, res);
@@ -1399,11 +1393,8 @@ int FTQueryRows(int32_t conversationID, uint32_t queryKey, uint32_t reqID, uint3
 int FTQueryDestroy(int32_t conversationID, uint32_t queryKey, uint32_t reqID, void *queryDestroyProc)
 {
    Query *q, **p;
-   pthread_mutex_lock(&mx);
-   if (!findConv(conversationID)) {
-      pthread_mutex_unlock(&mx);
+   if (!lockConv(conversationID))
       return E_INVALID_CONV_ID;
-   }
    if ((q = findQuery(conversationID, queryKey))) {
       for (p = &queries; *p != q; p = &(*p)->next) ;
       *p = q->next;
