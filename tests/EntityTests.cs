@@ -32,6 +32,9 @@ namespace valdario.Tests
             Assert.Equal(0, e.getFieldLong("Levels", 0));
             Assert.Equal((long)'B', e.getFieldLong("Instrument", 1));
             Assert.Equal(new byte[] { (byte)'A', (byte)'B', (byte)'C', 0 }, e.bytes.Take(4));
+            Entity q = new Entity("Quote");
+            q.setFieldLong("Stamp", 0x100000005);
+            Assert.Equal(0x100000005, q.getFieldLong("Stamp"));
         }
 
         [Fact]

@@ -95,9 +95,7 @@ namespace valdario {
                     if (unsigned) res = (uint)res;
                     break;
                 case 8:
-                    res = Marshal.ReadInt64(bufPtr);
-                    if (unsigned)
-                        if (res >= int.MinValue) res = (uint)res;
+                    res = Marshal.ReadInt64(bufPtr);  /* signed or unsigned, all 64 bits are the value */
                     break;
                 default:
                     throw new InternalError("lenSingle is " + lenSingle);
