@@ -20,7 +20,7 @@
 #include <time.h>
 #include <unistd.h>
 
-/* Error codes of src/Visual_Studio/valdario/valdario/ErrorCodes.cs */
+/* Error codes of src/ErrorCodes.cs */
 enum { E_OK = 0, E_INVALID_IP_ADDRESS = -5, E_INVALID_IP_PORT = -6, E_INVALID_USER_TYPE = -9,
        E_INVALID_USER_NAME = -10, E_INVALID_PASSWORD = -11, E_INVALID_CONV_ID = -15, E_GENERIC = -16, E_INVALID_CLASS_ID = -18, E_NO_SUBSCRIBED_CLASS = -20,
        E_INVALID_CONFIGURATION_KEY = -21, E_INVALID_ARGUMENT = -24, E_INVALID_MASK = -26, E_INVALID_FILTER = -29,
