@@ -52,10 +52,10 @@ namespace valdario
 		tmp = new FT.FTTransactionMonitorProc(myFTTransactionMonitorProc);
                 conversationID = 0;
                 destroying = false;
-                f = new OpenEventHandler(myOnOpen);
-                g = new MonitorEventHandler(myOnMonitor);
-                j = new BrokenEventHandler(myOnBroken);
-                k = new CloseEventHandler(myOnClose);
+                openHandlers = new OpenEventHandler(myOnOpen);
+                monitorHandlers = new MonitorEventHandler(myOnMonitor);
+                brokenHandlers = new BrokenEventHandler(myOnBroken);
+                closeHandlers = new CloseEventHandler(myOnClose);
 	    }
 	    finally
 	    {
@@ -222,8 +222,8 @@ namespace valdario
         /// <summary>The connection open event handler.</summary>
         public event OpenEventHandler openEvent
         {
-            add { OpenEventHandler h = f, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<OpenEventHandler>(ref f, (OpenEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
-            remove { OpenEventHandler h = f, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<OpenEventHandler>(ref f, (OpenEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
+            add { OpenEventHandler h = openHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<OpenEventHandler>(ref openHandlers, (OpenEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
+            remove { OpenEventHandler h = openHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<OpenEventHandler>(ref openHandlers, (OpenEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
         }
 
 	/// <summary>Delegate for the monitor event, see method <c>onMonitor</c>.</summary>
@@ -232,8 +232,8 @@ namespace valdario
         /// <summary>The connection monitor event handler.</summary>
         public event MonitorEventHandler monitorEvent
         {
-            add { MonitorEventHandler h = g, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<MonitorEventHandler>(ref g, (MonitorEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
-            remove { MonitorEventHandler h = g, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<MonitorEventHandler>(ref g, (MonitorEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
+            add { MonitorEventHandler h = monitorHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<MonitorEventHandler>(ref monitorHandlers, (MonitorEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
+            remove { MonitorEventHandler h = monitorHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<MonitorEventHandler>(ref monitorHandlers, (MonitorEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
         }
 
 	/// <summary>Delegate for the broken event, see method <c>onBroken</c>.</summary>
@@ -242,8 +242,8 @@ namespace valdario
         /// <summary>The event handler for a broken connection.</summary>
         public event BrokenEventHandler brokenEvent
         {
-            add { BrokenEventHandler h = j, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<BrokenEventHandler>(ref j, (BrokenEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
-            remove { BrokenEventHandler h = j, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<BrokenEventHandler>(ref j, (BrokenEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
+            add { BrokenEventHandler h = brokenHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<BrokenEventHandler>(ref brokenHandlers, (BrokenEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
+            remove { BrokenEventHandler h = brokenHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<BrokenEventHandler>(ref brokenHandlers, (BrokenEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
         }
 
 	/// <summary>Delegate for the close event, see method <c>onClose</c>.</summary>
@@ -252,19 +252,19 @@ namespace valdario
         /// <summary>The event handler for a closed connection.</summary>
         public event CloseEventHandler closeEvent
         {
-            add { CloseEventHandler h = k, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<CloseEventHandler>(ref k, (CloseEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
-            remove { CloseEventHandler h = k, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<CloseEventHandler>(ref k, (CloseEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
+            add { CloseEventHandler h = closeHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<CloseEventHandler>(ref closeHandlers, (CloseEventHandler) System.Delegate.Combine(h_, value), h_); } while (h != h_); }
+            remove { CloseEventHandler h = closeHandlers, h_; do { h_ = h; h = System.Threading.Interlocked.CompareExchange<CloseEventHandler>(ref closeHandlers, (CloseEventHandler) System.Delegate.Remove(h_, value), h_); } while (h != h_); }
         }
 
 # region PRIVATE EVENT HANDLER VARIABLES
         /// <summary>Event handler variable.</summary>
-        private OpenEventHandler f;
+        private OpenEventHandler openHandlers;
         /// <summary>Event handler variable.</summary>
-        private MonitorEventHandler g;
+        private MonitorEventHandler monitorHandlers;
         /// <summary>Event handler variable.</summary>
-        private BrokenEventHandler j;
+        private BrokenEventHandler brokenHandlers;
         /// <summary>Event handler variable.</summary>
-        private CloseEventHandler k;
+        private CloseEventHandler closeHandlers;
 # endregion PRIVATE EVENT HANDLER VARIABLES
 
 # region PRIVATE DESTRUCTION METHOD
@@ -360,7 +360,7 @@ namespace valdario
 			st = Status.init;
 		    }
 		    Lib.lib.apiParams(oe);
-                    f(this, oe); // Event
+                    openHandlers(this, oe); // Event
                 }
                 else ignoredEvent("openEvent");
             }
@@ -385,7 +385,7 @@ namespace valdario
 		else
 		{
 		    st = Status.init; // ready to open new conversations
-		    if (brokenType == FT.FTBrokenTypeEnum.lost) j(this, EventArgs.Empty); else k(this, EventArgs.Empty); // Events in any case
+		    if (brokenType == FT.FTBrokenTypeEnum.lost) brokenHandlers(this, EventArgs.Empty); else closeHandlers(this, EventArgs.Empty); // Events in any case
 		}
 	    }
 	}
@@ -409,7 +409,7 @@ namespace valdario
 		{
 		    MonitorEventArgs me = new MonitorEventArgs(transactionState);
 		    Lib.lib.apiParams(me);
-		    g(this, me); // Event
+		    monitorHandlers(this, me); // Event
 		}
 		else ignoredEvent("monitorEvent");
 	    }

@@ -26,10 +26,10 @@ namespace valdario {
 				qcp = new FT.FTQueryCreateProc(myFTQueryCreateProc);
 				qnp = new FT.FTQueryNotifyProc(myFTQueryNotifyProc);
 				qrp = new FT.FTQueryRowsProc(myFTQueryRowsProc);
-				x = new OpenEventHandler(myOnOpen);
-				y = new NotifyEventHandler(myOnNotify);
-				z = new RowsEventHandler(myOnRows);
-				aa = new CloseEventHandler(myOnClose);
+				openHandlers = new OpenEventHandler(myOnOpen);
+				notifyHandlers = new NotifyEventHandler(myOnNotify);
+				rowsHandlers = new RowsEventHandler(myOnRows);
+				closeHandlers = new CloseEventHandler(myOnClose);
 			}
 			finally {
 				apiTrace(false);
@@ -173,72 +173,72 @@ namespace valdario {
 
 		#region Declaration and (de-)registration of event handlers
 
-		private OpenEventHandler x=null;
+		private OpenEventHandler openHandlers=null;
 		public event OpenEventHandler openEvent {
 			add {
 				OpenEventHandler o,n;
 				do {
-					n = o = x;
+					n = o = openHandlers;
 					n = (OpenEventHandler)Delegate.Combine( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref x,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref openHandlers,n,o )!=o );
 			}
 			remove {
 				OpenEventHandler o,n;
 				do {
-					n = o = x;
+					n = o = openHandlers;
 					n = (OpenEventHandler)Delegate.Remove( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref x,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref openHandlers,n,o )!=o );
 			}
 		}
-		private NotifyEventHandler y=null;
+		private NotifyEventHandler notifyHandlers=null;
 		public event NotifyEventHandler notifyEvent {
 			add {
 				NotifyEventHandler o,n;
 				do {
-					n = o = y;
+					n = o = notifyHandlers;
 					n = (NotifyEventHandler)Delegate.Combine( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref y,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref notifyHandlers,n,o )!=o );
 			}
 			remove {
 				NotifyEventHandler o,n;
 				do {
-					n = o = y;
+					n = o = notifyHandlers;
 					n = (NotifyEventHandler)Delegate.Remove( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref y,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref notifyHandlers,n,o )!=o );
 			}
 		}
-		private RowsEventHandler z=null;
+		private RowsEventHandler rowsHandlers=null;
 		public event RowsEventHandler rowsEvent {
 			add {
 				RowsEventHandler o,n;
 				do {
-					n = o = z;
+					n = o = rowsHandlers;
 					n = (RowsEventHandler)Delegate.Combine( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref z,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref rowsHandlers,n,o )!=o );
 			}
 			remove {
 				RowsEventHandler o,n;
 				do {
-					n = o = z;
+					n = o = rowsHandlers;
 					n = (RowsEventHandler)Delegate.Remove( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref z,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref rowsHandlers,n,o )!=o );
 			}
 		}
-		private CloseEventHandler aa=null;
+		private CloseEventHandler closeHandlers=null;
 		public event CloseEventHandler closeEvent {
 			add {
 				CloseEventHandler o,n;
 				do {
-					n = o = aa;
+					n = o = closeHandlers;
 					n = (CloseEventHandler)Delegate.Combine( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref aa,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref closeHandlers,n,o )!=o );
 			}
 			remove {
 				CloseEventHandler o,n;
 				do {
-					n = o = aa;
+					n = o = closeHandlers;
 					n = (CloseEventHandler)Delegate.Remove( o,value );
-				} while ( System.Threading.Interlocked.CompareExchange( ref aa,n,o )!=o );
+				} while ( System.Threading.Interlocked.CompareExchange( ref closeHandlers,n,o )!=o );
 			}
 		}
 		#endregion
@@ -275,7 +275,7 @@ namespace valdario {
 					st=Status.init;
 					CloseEventArgs ce = new CloseEventArgs(res);
 					Lib.lib.apiParams(ce);
-					aa( this,ce );
+					closeHandlers( this,ce );
 				}
 			}
 			finally {
@@ -298,7 +298,7 @@ namespace valdario {
 							st=Status.init;
 						OpenEventArgs oe = new OpenEventArgs(res);
 						Lib.lib.apiParams(oe);
-						x(this,oe);
+						openHandlers(this,oe);
 					} else
 						ignoredEvent("openEvent");
 					}
@@ -316,7 +316,7 @@ namespace valdario {
 					if (st==Status.running) {
 						NotifyEventArgs ne = new NotifyEventArgs(res);
 						Lib.lib.apiParams(ne);
-						y(this,ne);
+						notifyHandlers(this,ne);
 					}
 					else {
 						ignoredEvent("notifyEvent");
@@ -337,7 +337,7 @@ namespace valdario {
 					if (st==Status.running) {
 						RowsEventArgs re = new RowsEventArgs(res);
 						Lib.lib.apiParams(re);
-						z(this,re);
+						rowsHandlers(this,re);
 					} else {
 						ignoredEvent("rowsEvent");
 						return;

@@ -129,11 +129,11 @@ public class Subscription : ConnectionActivity {
     private bool autoDispose;
     private readonly FT.FTSubscribeResProcExt srp;
     private readonly FT.FTNotifySubscribeResProcExt nsrp;
-    private OpenEventHandler ab;
-    private NotifyEventHandler ac;
-    private IdleEventHandler ad;
-    private BrokenEventHandler ae;
-    private CloseEventHandler af;
+    private OpenEventHandler openHandlers;
+    private NotifyEventHandler notifyHandlers;
+    private IdleEventHandler idleHandlers;
+    private BrokenEventHandler brokenHandlers;
+    private CloseEventHandler closeHandlers;
 
     /** <summary>Creates a new subscription.</summary>
      * <br/>
@@ -147,11 +147,11 @@ public class Subscription : ConnectionActivity {
             autoDispose = false;
             srp = myFTSubscribeResProcExt;
             nsrp = myFTNotifySubscribeResProcExt;
-            ab = new OpenEventHandler(myOnOpen);
-            ac = new NotifyEventHandler(myOnNotify);
-            ad = new IdleEventHandler(myOnIdle);
-            ae = new BrokenEventHandler(myOnBroken);
-            af = new CloseEventHandler(myOnClose);
+            openHandlers = new OpenEventHandler(myOnOpen);
+            notifyHandlers = new NotifyEventHandler(myOnNotify);
+            idleHandlers = new IdleEventHandler(myOnIdle);
+            brokenHandlers = new BrokenEventHandler(myOnBroken);
+            closeHandlers = new CloseEventHandler(myOnClose);
 
         } finally { apiTrace(false); }
     }
@@ -375,12 +375,12 @@ public class Subscription : ConnectionActivity {
      * @see #valdario.Subscription.OpenEventArgs
      */
     public event OpenEventHandler openEvent {
-        add { OpenEventHandler e, r = ab;
+        add { OpenEventHandler e, r = openHandlers;
             do { e = r; OpenEventHandler n = (OpenEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ab, n, e); } while (r != e); }
-        remove { OpenEventHandler e, r = ab;
+                e, value); r = Interlocked.CompareExchange(ref openHandlers, n, e); } while (r != e); }
+        remove { OpenEventHandler e, r = openHandlers;
             do { e = r; OpenEventHandler n = (OpenEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ab, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref openHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Occurs when an entity of this subscribed entity class arrives.</summary>
@@ -388,12 +388,12 @@ public class Subscription : ConnectionActivity {
      * @see #valdario.Subscription.NotifyEventArgs
      */
     public event NotifyEventHandler notifyEvent {
-        add { NotifyEventHandler e, r = ac;
+        add { NotifyEventHandler e, r = notifyHandlers;
             do { e = r; NotifyEventHandler n = (NotifyEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ac, n, e); } while (r != e); }
-        remove { NotifyEventHandler e, r = ac;
+                e, value); r = Interlocked.CompareExchange(ref notifyHandlers, n, e); } while (r != e); }
+        remove { NotifyEventHandler e, r = notifyHandlers;
             do { e = r; NotifyEventHandler n = (NotifyEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ac, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref notifyHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Occurs when the subscription becomes idle.</summary>
@@ -403,24 +403,24 @@ public class Subscription : ConnectionActivity {
      * @see #valdario.Subscription.IdleEventHandler
      */
     public event IdleEventHandler idleEvent {
-        add { IdleEventHandler e, r = ad;
+        add { IdleEventHandler e, r = idleHandlers;
             do { e = r; IdleEventHandler n = (IdleEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ad, n, e); } while (r != e); }
-        remove { IdleEventHandler e, r = ad;
+                e, value); r = Interlocked.CompareExchange(ref idleHandlers, n, e); } while (r != e); }
+        remove { IdleEventHandler e, r = idleHandlers;
             do { e = r; IdleEventHandler n = (IdleEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ad, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref idleHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Occurs when the connection is broken.</summary>
      * @see #valdario.Subscription.BrokenEventHandler
      */
     public event BrokenEventHandler brokenEvent {
-        add { BrokenEventHandler e, r = ae;
+        add { BrokenEventHandler e, r = brokenHandlers;
             do { e = r; BrokenEventHandler n = (BrokenEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ae, n, e); } while (r != e); }
-        remove { BrokenEventHandler e, r = ae;
+                e, value); r = Interlocked.CompareExchange(ref brokenHandlers, n, e); } while (r != e); }
+        remove { BrokenEventHandler e, r = brokenHandlers;
             do { e = r; BrokenEventHandler n = (BrokenEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ae, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref brokenHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Occurs when the subscription is closed.</summary>
@@ -428,12 +428,12 @@ public class Subscription : ConnectionActivity {
      * @see #valdario.Subscription.CloseEventHandler
      */
     public event CloseEventHandler closeEvent {
-        add { CloseEventHandler e, r = af;
+        add { CloseEventHandler e, r = closeHandlers;
             do { e = r; CloseEventHandler n = (CloseEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref af, n, e); } while (r != e); }
-        remove { CloseEventHandler e, r = af;
+                e, value); r = Interlocked.CompareExchange(ref closeHandlers, n, e); } while (r != e); }
+        remove { CloseEventHandler e, r = closeHandlers;
             do { e = r; CloseEventHandler n = (CloseEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref af, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref closeHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Handles the openEvent OpenEventHandler event.</summary>
@@ -518,7 +518,7 @@ public class Subscription : ConnectionActivity {
                         } else st = Status.init;
                         OpenEventArgs oe = new OpenEventArgs(r, res);
                         Lib.lib.apiParams(oe);
-                        ab(this, oe);
+                        openHandlers(this, oe);
                     } else ignoredEvent("openEvent");
                     break;
                 case FT.FTSubscribeStatusEnum.stop:
@@ -527,7 +527,7 @@ public class Subscription : ConnectionActivity {
                         st = Status.init;
                         CloseEventArgs ce = new CloseEventArgs(r);
                         Lib.lib.apiParams(ce);
-                        af(this, ce);
+                        closeHandlers(this, ce);
                     }
                     break;
                 }
@@ -549,7 +549,7 @@ public class Subscription : ConnectionActivity {
                         Lib.lib.apiParams(ne);
                         if (Lib.lib.option_debugrun) Lib.lib.dnetTrace(TraceLevel.full, "Just before notify");
                         Lib.lib.Ntfyclbk_measurement.Start();
-                        ac(this, ne);
+                        notifyHandlers(this, ne);
                         Lib.lib.Ntfyclbk_measurement.Stop();
                         Lib.lib.ntfy_min_max_avg_upd(Lib.lib.ElapsedMicroseconds(Lib.lib.Ntfyclbk_measurement));
                         Lib.lib.Ntfyclbk_measurement.Reset();
@@ -559,12 +559,12 @@ public class Subscription : ConnectionActivity {
                 case FT.FTEventTypeEnum.connectionBroken:
                     if (st == Status.running) {
                         st = Status.init; // no need to call stopSubscribeClass - connection broken anyway
-                        ae(this, EventArgs.Empty);
+                        brokenHandlers(this, EventArgs.Empty);
                     }
                     break;
                 case FT.FTEventTypeEnum.classIdle:
                     if (st == Status.running) {
-                        ad(this, EventArgs.Empty);
+                        idleHandlers(this, EventArgs.Empty);
                         if (st == Status.running && autoDispose) {
                             Lib.lib.dnetTrace(TraceLevel.full, "Idle received: calling Dispose on " + this);
                             Dispose();

@@ -120,8 +120,8 @@ public class Transaction : ConnectionActivity {
     private FT.FTTransactionID ftTid;
     private readonly FT.FTSendTransactionResProcExt strp;
     private readonly FT.FTQueryTransStatusProc qtsp;
-    private SendEventHandler ag;
-    private QueryEventHandler ah;
+    private SendEventHandler sendHandlers;
+    private QueryEventHandler queryHandlers;
 
     /** <summary>Creates a new transaction.
      * <br/>
@@ -147,8 +147,8 @@ public class Transaction : ConnectionActivity {
         try {
             strp = myFTSendTransactionResProcExt;
             qtsp = myFTQueryTransStatusProc;
-            ag = new SendEventHandler(myOnSend);
-            ah = new QueryEventHandler(myOnQuery);
+            sendHandlers = new SendEventHandler(myOnSend);
+            queryHandlers = new QueryEventHandler(myOnQuery);
             if (transactionID != null) {
                 tid = transactionID;
                 ftTid = new FT.FTTransactionID(tid);
@@ -253,12 +253,12 @@ public class Transaction : ConnectionActivity {
      * @see #valdario.Transaction.SendEventHandler
      */
     public event SendEventHandler sendEvent {
-        add { SendEventHandler e, r = ag;
+        add { SendEventHandler e, r = sendHandlers;
             do { e = r; SendEventHandler n = (SendEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ag, n, e); } while (r != e); }
-        remove { SendEventHandler e, r = ag;
+                e, value); r = Interlocked.CompareExchange(ref sendHandlers, n, e); } while (r != e); }
+        remove { SendEventHandler e, r = sendHandlers;
             do { e = r; SendEventHandler n = (SendEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ag, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref sendHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Occurs when the service node responds to {@code Transaction.queryStatus()} requests.</summary>
@@ -266,12 +266,12 @@ public class Transaction : ConnectionActivity {
      * @see #valdario.Transaction.QueryEventHandler
      */
     public event QueryEventHandler queryEvent {
-        add { QueryEventHandler e, r = ah;
+        add { QueryEventHandler e, r = queryHandlers;
             do { e = r; QueryEventHandler n = (QueryEventHandler)Delegate.Combine(
-                e, value); r = Interlocked.CompareExchange(ref ah, n, e); } while (r != e); }
-        remove { QueryEventHandler e, r = ah;
+                e, value); r = Interlocked.CompareExchange(ref queryHandlers, n, e); } while (r != e); }
+        remove { QueryEventHandler e, r = queryHandlers;
             do { e = r; QueryEventHandler n = (QueryEventHandler)Delegate.Remove(
-                e, value); r = Interlocked.CompareExchange(ref ah, n, e); } while (r != e); }
+                e, value); r = Interlocked.CompareExchange(ref queryHandlers, n, e); } while (r != e); }
     }
 
     /** <summary>Handles the sendEvent SendEventHandler event.</summary>
@@ -309,7 +309,7 @@ public class Transaction : ConnectionActivity {
                     SendEventArgs se = new SendEventArgs(res);
                     Lib.lib.apiParams(se);
                     Lib.lib.Txclbk_measurement.Start();
-                    ag(this, se);
+                    sendHandlers(this, se);
                     Lib.lib.Txclbk_measurement.Stop();
                     Lib.lib.tx_min_max_avg_upd(Lib.lib.ElapsedMicroseconds(Lib.lib.Txclbk_measurement));
                     Lib.lib.Txclbk_measurement.Reset();
@@ -328,7 +328,7 @@ public class Transaction : ConnectionActivity {
                 if (st == Status.running) {
                     QueryEventArgs qe = new QueryEventArgs(res);
                     Lib.lib.apiParams(qe);
-                    ah(this, qe);
+                    queryHandlers(this, qe);
                 } else ignoredEvent("queryEvent");
             }
         } finally { apiTrace(false); }
