@@ -203,16 +203,16 @@ namespace valdario
 	    /// <summary>Local error.</summary>
 	    public readonly uint localError;
 	    /// <summary>Constructor.</summary>
-	    internal MonitorEventArgs(FT.FTTransactionStateStruct ftFTTransactionStateStruct)
+	    internal MonitorEventArgs(FT.FTTransactionStateStruct ftTransactionStateStruct)
 	    {
-		classID = ftFTTransactionStateStruct.classID;
-		keyID = ftFTTransactionStateStruct.keyID;
-		entityAction = ftFTTransactionStateStruct.ca;
-		transactionID = new TransactionID(ftFTTransactionStateStruct.tid);
-		status = ftFTTransactionStateStruct.status;
-		marketError = ftFTTransactionStateStruct.marketError;
-		namError = ftFTTransactionStateStruct.namError;
-		localError = ftFTTransactionStateStruct.localError;
+		classID = ftTransactionStateStruct.classID;
+		keyID = ftTransactionStateStruct.keyID;
+		entityAction = ftTransactionStateStruct.ca;
+		transactionID = new TransactionID(ftTransactionStateStruct.tid);
+		status = ftTransactionStateStruct.status;
+		marketError = ftTransactionStateStruct.marketError;
+		namError = ftTransactionStateStruct.namError;
+		localError = ftTransactionStateStruct.localError;
 	    }
 	} // Connection.MonitorEventArgs
 

@@ -250,7 +250,7 @@ namespace valdario
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       internal delegate void FTQueryRowsProc(Int32 conversationID, UInt32 reqID, UInt32 queryKey, QueryRows res);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-      internal delegate void FTQueryTransStatusProc(Int32 conversationID, UInt32 teqID, FTTransactionID transID, FTQueryTransStatusStruct resStruct);
+      internal delegate void FTQueryTransStatusProc(Int32 conversationID, UInt32 reqID, FTTransactionID transID, FTQueryTransStatusStruct resStruct);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
       internal delegate void FTSendTransactionResProcExt(Int32 conversationID, UInt32 reqID, FTSendTransactionResStruct resStruct);
       [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

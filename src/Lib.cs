@@ -571,7 +571,7 @@ namespace valdario
 			int n;
 			lock (SyncStatus)
          {
-				if(id != null || id != null)
+				if(id != null || od != null)
             {
 					n = FT.GetConversationSocket(conversationID);
 					if(n<0)
@@ -592,7 +592,7 @@ namespace valdario
       {
 			lock (SyncStatus)
          {
-				if(id != null || id != null)
+				if(id != null || od != null)
             {
 					if(socket<0)
 						ignoredError((Error)socket, "FTGetConversationSocket");
@@ -630,9 +630,9 @@ namespace valdario
 		// the bool indicates whether family of descriptors should be added to the lists
 		private int Select(IList iDescriptors, IList oDescriptors, IList eDescriptors, uint microSeconds, bool isInternal)
       {
-			ArrayList eCurDescr = null;
-			ArrayList wCurDescr = null;
 			ArrayList rCurDescr = null;
+			ArrayList wCurDescr = null;
+			ArrayList eCurDescr = null;
 			UInt32 i;
 			int n;
 			
@@ -652,11 +652,11 @@ namespace valdario
 					if(iDescriptors == null) iDescriptors = new ArrayList(); 
 					if(oDescriptors == null) oDescriptors = new ArrayList(); 
 					if(eDescriptors == null) eDescriptors = new ArrayList(); 
-					eCurDescr = new ArrayList(); 
-					wCurDescr = new ArrayList(); 
 					rCurDescr = new ArrayList(); 
-					retrieveDescriptors(eCurDescr, wCurDescr, rCurDescr);
-					foreach(Object j in eCurDescr)
+					wCurDescr = new ArrayList(); 
+					eCurDescr = new ArrayList(); 
+					retrieveDescriptors(rCurDescr, wCurDescr, eCurDescr);
+					foreach(Object j in rCurDescr)
                {
 						i = (UInt32)j;
 						if(iDescriptors.Contains(i))
@@ -672,7 +672,7 @@ namespace valdario
 						if(singleThread)
 							oDescriptors.Add(i);
 					}
-					foreach(Object j in rCurDescr)
+					foreach(Object j in eCurDescr)
                {
 						i = (UInt32)j;
 						if(eDescriptors.Contains(i))
@@ -729,13 +729,13 @@ namespace valdario
 						if(n>=0)
                   {
                      for (i=1;i<=i_[0];i++)
-                        if(!eCurDescr.Contains(i_[i]))
+                        if(!rCurDescr.Contains(i_[i]))
                            iDescriptors.Add(i_[i]);
                      for (i=1;i<=o_[0];i++)
                         if(!wCurDescr.Contains(o_[i]))
                            oDescriptors.Add(o_[i]);
                      for (i=1;i<=e_[0];i++)
-                        if(!rCurDescr.Contains(e_[i]))
+                        if(!eCurDescr.Contains(e_[i]))
                            eDescriptors.Add(e_[i]);
 						}
 					}
@@ -809,9 +809,9 @@ namespace valdario
 						lock (SyncStatus)
 							CommunicationIdleEvent(this);
 					if(option_debugrun) dnetTrace(TraceLevel.full, "threadStart #2");
-					int desscriptors = Select(null, null, null, sleepUSecTot, true);
-					if(option_debugrun) dnetTrace(TraceLevel.full, "Select returned " + desscriptors);
-					if(desscriptors==0)
+					int descriptors = Select(null, null, null, sleepUSecTot, true);
+					if(option_debugrun) dnetTrace(TraceLevel.full, "Select returned " + descriptors);
+					if(descriptors==0)
                   {
 						if(stopIfNoDesc && Connection.atLeastOne && convCounterSaved==0)
                   {
@@ -823,9 +823,9 @@ namespace valdario
 							internalSleep(0);
 						}
 					}
-					if (desscriptors<0)
+					if (descriptors<0)
                   {
-						dnetTrace(TraceLevel.warning, "ignored " + desscriptors + " error returned by FTSelectExt");
+						dnetTrace(TraceLevel.warning, "ignored " + descriptors + " error returned by FTSelectExt");
 						internalSleep(sleep);
 					}
 					if(option_debugrun) dnetTrace(TraceLevel.full, "Entering FT.Run");
