@@ -26,7 +26,7 @@ namespace valdario {
                     if (ec == null)
                         throw new TorsaRiaException(Error.invalidFieldType, field.fieldType + " of field " + fieldName);
                 }
-                if (((int)pType) < 0 || ((int)pType) > 21)
+                if (pType < EntityFieldType.NONE || pType > EntityFieldType.POINTER)
                     throw new TorsaRiaException(Error.invalidFieldType, "primitive type " + ((int)pType) + " of field " + fieldName);
             } finally {
             }

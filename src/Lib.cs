@@ -890,7 +890,7 @@ namespace valdario
 		private void loadGidpPartial()
 		{
 			IntPtr structDescriptor = FT.ParseD("STRUCT SIB_DESC_CLASS_PARAMS 146\nLONG EntityID\nSTRING EntityName[64]\nENDSTRUCT\n", 1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-			Error err = structDescriptor==IntPtr.Zero ? (Error)(-2) : (Error)FT.ExtendClass(structDescriptor);
+			Error err = structDescriptor==IntPtr.Zero ? Error.internalError : (Error)FT.ExtendClass(structDescriptor);
 			if (structDescriptor==IntPtr.Zero || err!=Error.OK)
 				dnetTrace(TraceLevel.normal, "loadGidpPartial failed: sk=" + (structDescriptor==IntPtr.Zero?"Zero":"NotZero") + ",Error=" + err);
 		}

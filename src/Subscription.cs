@@ -315,7 +315,7 @@ public class Subscription : ConnectionActivity {
         lock (SyncStatus) {
             checkStatus(Status.running);
             parent.checkStatus(Status.running);
-            if (entity.ec != ec) throw new TorsaRiaException(this, (Error)(-103),
+            if (entity.ec != ec) throw new TorsaRiaException(this, Error.invalidEntity,
                 "expected " + ec.name + " entity instead of " + entity.ec.name + " entity");
             autoDispose = false;
             GCHandle dataObj = GCHandle.Alloc(entity.data, GCHandleType.Pinned);
