@@ -58,10 +58,10 @@ namespace valdario {
                     Marshal.WriteByte(bufPtr, unsigned ? checked((byte)value) : (byte)checked((sbyte)value));
                     break;
                 case 2:
-                    Marshal.WriteInt16(bufPtr, unsigned ? (short)checked((ushort)value) : (short)checked((short)value));
+                    Marshal.WriteInt16(bufPtr, unsigned ? (short)checked((ushort)value) : checked((short)value));
                     break;
                 case 4:
-                    Marshal.WriteInt32(bufPtr, unsigned ? (int)checked((uint)value) : (int)checked((int)value));
+                    Marshal.WriteInt32(bufPtr, unsigned ? (int)checked((uint)value) : checked((int)value));
                     break;
                 case 8:
                     Marshal.WriteInt64(bufPtr, value);
@@ -83,7 +83,7 @@ namespace valdario {
             try {
                 switch (lenSingle) {
                 case 1:
-                    res = (byte)Marshal.ReadByte(bufPtr);
+                    res = Marshal.ReadByte(bufPtr);
                     if (!unsigned) res = (sbyte)((byte)res);
                     break;
                 case 2:

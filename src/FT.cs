@@ -2,7 +2,6 @@
 using System;
 
 using System.Runtime.InteropServices; //DllImport
-using System.Diagnostics;             //TraceLevel
 
 
 
@@ -482,8 +481,7 @@ namespace valdario
       {
          lock(SyncFT)
          {
-            int res = FTInitExt(traceProc, context);
-            return res;
+            return FTInitExt(traceProc, context);
          }
       }
       internal static IntPtr ParseD(String source, Int32 sourceMemory, IntPtr filterProc, 
@@ -532,12 +530,9 @@ namespace valdario
       }
       internal static String GetLibraryVersion()
       {
-         IntPtr ptr;
-         
          lock(SyncFT)
          {
-            ptr = FTGetLibraryVersion();
-            return Marshal.PtrToStringAnsi(ptr);
+            return Marshal.PtrToStringAnsi(FTGetLibraryVersion());
          }
       }
       internal static int GetTraceInfo(int eventInfo, out TraceSource traceSource, out TraceLevel traceLevel)
@@ -801,7 +796,7 @@ namespace valdario
 
       internal static bool DTIsClassID_xSOLRIVIK(long ClassID)
       {
-         return FTDTIsClassID_xSOLRIVIK(ClassID) == 1 ? true : false;
+         return FTDTIsClassID_xSOLRIVIK(ClassID) == 1;
       }
    }
 }

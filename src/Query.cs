@@ -109,10 +109,10 @@ namespace valdario {
 
 			internal OpenEventArgs( FT.FTQueryCreateResStruct res ) {
 				result = res.result;
-				canComputeRowNumber = (res.canComputeRowNumber==0 ? false : true);
+				canComputeRowNumber = res.canComputeRowNumber!=0;
 				rowNumber=res.rowNumber;
 				timeToLive=res.timeToLive;
-				resultSetFollows=(res.resultSetFollows==0 ? false : true);
+				resultSetFollows=res.resultSetFollows!=0;
 			}
 		}
 		public class NotifyEventArgs: TorsaRiaEventArgs {
@@ -128,8 +128,8 @@ namespace valdario {
 				rowNumber = res.rowNumber;
 				classVersion = res.classVersion;
 				timeStamp = new TimeStamp(res.timeStamp);
-				Delete = (res.Delete==0 ? false : true);
-				eoq=(res.eoq==0 ? false : true);
+				Delete = res.Delete!=0;
+				eoq=res.eoq!=0;
 				if (res.infoSize>0 && res.info!=IntPtr.Zero) {
 					info = new byte[res.infoSize];
 					Marshal.Copy( res.info,info,0,info.Length );

@@ -28,18 +28,18 @@ namespace valdario {
         /// <param name="relatedObject">The object associated with this exception (may be <c>null</c>).</param>
         /// <param name="error">The error value.</param>
         /// <param name="info">Additional information about the error (may be <c>null</c>).</param>
-        public TorsaRiaException(object relatedObject, Error error, string info) : this(relatedObject, error, info, (System.Exception)null) { }
+        public TorsaRiaException(object relatedObject, Error error, string info) : this(relatedObject, error, info, null) { }
         /// <summary>Constructor with no <c>info</c> or <c>innerException</c> parameters.</summary>
         /// <param name="relatedObject">The object associated with this exception (may be <c>null</c>).</param>
         /// <param name="error">The error value.</param>
-        public TorsaRiaException(object relatedObject, Error error) : this(relatedObject, error, (string)null, (System.Exception)null) { }
+        public TorsaRiaException(object relatedObject, Error error) : this(relatedObject, error, null, null) { }
         /// <summary>Constructor with no <c>relatedObject</c> or <c>innerException</c> parameters.</summary>
         /// <param name="error">The error value.</param>
         /// <param name="info">Additional information about the error (may be <c>null</c>).</param>
-        public TorsaRiaException(Error error, string info) : this(null, error, info, (System.Exception)null) { }
+        public TorsaRiaException(Error error, string info) : this(null, error, info, null) { }
         /// <summary>Constructor with no <c>info</c>, <c>relatedObject</c> or <c>innerException</c> parameters.</summary>
         /// <param name="error">The error value.</param>
-        public TorsaRiaException(Error error) : this(null, error, (string)null, (System.Exception)null) { }
+        public TorsaRiaException(Error error) : this(null, error, null, null) { }
 
         /// <summary>Substitutes .NET's exception message with error message and info.</summary>
         public override string Message {

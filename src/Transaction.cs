@@ -74,7 +74,7 @@ public class Transaction : ConnectionActivity {
             timeStamp = new TimeStamp(res.timeStamp);
             entity = null;
             if (res.resultClassID != 0 && res.resultObject != IntPtr.Zero) {
-                EntityClass ec = EntityClass.getEntityClassForConstructor((uint)(res.resultClassID),
+                EntityClass ec = EntityClass.getEntityClassForConstructor((uint)res.resultClassID,
                     "Transaction.SendEventArgs");
                 if (ec != null) {
                     entity = new Entity(ec);
