@@ -207,7 +207,7 @@ namespace valdario
 	    {
 		classID = ftTransactionStateStruct.classID;
 		keyID = ftTransactionStateStruct.keyID;
-		entityAction = ftTransactionStateStruct.ca;
+		entityAction = ftTransactionStateStruct.classAction;
 		transactionID = new TransactionID(ftTransactionStateStruct.tid);
 		status = ftTransactionStateStruct.status;
 		marketError = ftTransactionStateStruct.marketError;

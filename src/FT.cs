@@ -94,7 +94,7 @@ namespace valdario
       {
          internal UInt32 classID = 0;
 	      internal UInt32 keyID = 0;
-	      internal EntityAction ca = EntityAction.add;
+	      internal EntityAction classAction = EntityAction.add;
          
 	      internal FTTransactionID tid = null;
 	      internal TransactionNamStatus status = TransactionNamStatus.flying;

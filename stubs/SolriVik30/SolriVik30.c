@@ -648,7 +648,7 @@ enum { REASON_KEY_EXISTS = 1, REASON_KEY_MISSING = 2 };
 
 /* callback structures of FT.cs */
 typedef struct { char *userName; uint32_t bs, cs, cid, systemDate, systemTime, rev[3], reqID, ftID, environment; } OpenRes;
-typedef struct { uint32_t classID, keyID; int32_t ca; TransID tid; int32_t status; uint32_t marketError, namError, localError; } TransState;
+typedef struct { uint32_t classID, keyID; int32_t classAction; TransID tid; int32_t status; uint32_t marketError, namError, localError; } TransState;
 typedef struct { int32_t status, reason; uint32_t classID, keyID; int32_t action; TransID tid; TimeStamp ts; int32_t resultClassID; void *resultObject; } SendRes;
 typedef struct { int32_t result, reason; uint32_t classID, keyID; int32_t action; TimeStamp ts; uint32_t resClassID; void *resEntity; } QTSRes;
 typedef struct { uint32_t classID; int32_t subscribeStatus, resetClass; uint32_t classVersion; int32_t flow, queryType, subscriptionID; } SubRes;
@@ -1046,7 +1046,7 @@ static void apply(int32_t conv, TransID *tid, int32_t action, Cls *cls, uint32_t
          m = (TransState *)it->u;
          m->classID = l->classID;
          m->keyID = keyID;
-         m->ca = action;
+         m->classAction = action;
          m->tid = *tid;
          m->status = reason ? NAM_ABORTED : NAM_COMMITTED;
          m->marketError = (uint32_t)reason;
