@@ -32,7 +32,7 @@ namespace valdario {
 		}
 
 		public override bool Equals( Object anotherRevision ) {
-			if (anotherRevision==null) return false;
+			if (anotherRevision==null || anotherRevision.GetType()!=typeof(Revision)) return false;
 			
 			Revision a = (Revision)anotherRevision;
 			return (this==a || (H==a.H && M==a.M && L==a.L));

@@ -13,6 +13,7 @@ namespace valdario.Tests
             Assert.Equal(0, new Revision(3, 1, 2).CompareTo(new Revision(3, 1, 2)));
             Assert.Equal(new Revision(3, 1, 2), new Revision(3, 1, 2));
             Assert.Throws<ArgumentException>(() => new Revision(1, 0, 0).CompareTo("1.0.0"));
+            Assert.False(new Revision(1, 0, 0).Equals("1.0.0"));
             Assert.Equal(-1, new TimeStamp(10, 9).CompareTo(new TimeStamp(11, 0)));
             Assert.Equal(1, new TimeStamp(10, 2).CompareTo(new TimeStamp(10, 1)));
             Assert.Equal(0, new TimeStamp(uint.MaxValue, 0).CompareTo(new TimeStamp(uint.MaxValue, 0)));
