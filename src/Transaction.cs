@@ -157,7 +157,7 @@ public class Transaction : ConnectionActivity {
                     ",clientServiceID=" + tid.clientServiceID +
                     ",clientID=" + tid.clientID +
                     // conversationID is dynamic
-                    "timeStamp=(" + tid.timeStamp.seconds + "," + tid.timeStamp.counter + ")";
+                    ",timeStamp=(" + tid.timeStamp.seconds + "," + tid.timeStamp.counter + ")";
             } else {
                 internalName = "";
                 st = Status.opening;
@@ -206,7 +206,7 @@ public class Transaction : ConnectionActivity {
                     ",clientServiceID=" + tid.clientServiceID +
                     ",clientID=" + tid.clientID +
                     // conversationID is dynamic
-                    "timeStamp=(" + tid.timeStamp.seconds + "," + tid.timeStamp.counter + ")";
+                    ",timeStamp=(" + tid.timeStamp.seconds + "," + tid.timeStamp.counter + ")";
                 r = (Error)FT.SendTransactionExt(((Connection)parent).conversationID,
                     ftTid, entityAction, entity.ec.id, keyID, dataPtr, strp,
                     entityResultRequired? 1: 0, entityMask == null? IntPtr.Zero: entityMask.m, 0);

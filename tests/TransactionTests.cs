@@ -52,7 +52,9 @@ namespace valdario.Tests
             Assert.Null(qe.entity);
             Assert.Equal(TransactionStatus.NO, LibFixture.send(c, e, 1, EntityAction.kil).transactionStatus);
 
+            Assert.Contains(",clientID=7,timeStamp=(", t.ToString());
             Transaction unknown = new Transaction(c, new TransactionID(1, 99, 7, new TimeStamp(1, 1)));
+            Assert.Equal("Transaction[businessServiceID=1,clientServiceID=99,clientID=7,timeStamp=(1,1)]", unknown.ToString());
             qe = null;
             unknown.queryEvent += (s, a) => qe = a;
             unknown.queryStatus(false);
