@@ -61,13 +61,13 @@ this.efVect = new EntityField[obj.numFields];
 
 this.efHash = new Hashtable();
 
+mapFill(obj);
+
 if (id != 0)
 	eciHash[id] = this;
 
 if (name != "")
 	ecnHash[name] = this;
-
-mapFill(obj);
 } finally { } // QCP_abortON
 } 
 
