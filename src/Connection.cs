@@ -36,7 +36,7 @@ namespace valdario
 	/// <summary>Request ID</summary>
 	private static uint ReqID
 	{
-	    get { return reqID++; }
+	    get { return Interlocked.Increment(ref reqID) - 1; }
 	}
 #endregion PRIVATE API CLASS MEMBERS
 

@@ -4,7 +4,7 @@ namespace valdario {
     /// Enables control over which requests and events are handled by a connection.
     /// </summary>
     public class Filter : ConnectionActivity {
-        private static uint ReqID { get { return reqID++; } }
+        private static uint ReqID { get { return System.Threading.Interlocked.Increment(ref reqID) - 1; } }
         /// <summary>
         /// Constructs a <c>Filter</c> within a parent <c>Connection</c> but does not open it.
         /// </summary>

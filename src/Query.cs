@@ -52,12 +52,12 @@ namespace valdario {
 				st=Status.opening;
 
 				if (entity==null)
-					error = (Error)FT.QueryCreate( ((Connection)parent).conversationID,queryID,req_id++,0,IntPtr.Zero,qcp,qnp );
+					error = (Error)FT.QueryCreate( ((Connection)parent).conversationID,queryID,System.Threading.Interlocked.Increment(ref req_id) - 1,0,IntPtr.Zero,qcp,qnp );
 				else {
 					GCHandle handle = GCHandle.Alloc(entity.data,GCHandleType.Pinned);
 					IntPtr data = Marshal.UnsafeAddrOfPinnedArrayElement(entity.data,(int)entity.dataStart);
 					try {
-						error = (Error)FT.QueryCreate( ((Connection)parent).conversationID,queryID,req_id++,entity.ec.id,data,qcp,qnp );
+						error = (Error)FT.QueryCreate( ((Connection)parent).conversationID,queryID,System.Threading.Interlocked.Increment(ref req_id) - 1,entity.ec.id,data,qcp,qnp );
 					}
 					finally {
 						handle.Free();
